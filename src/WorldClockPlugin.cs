@@ -52,7 +52,7 @@ namespace WorldClock
             _displayFormat = Config.Bind(
                 "Display",
                 "Display format",
-                "<b><font size=24 color=#FF8E0080>Day {day} <font size=18 color=#B4B4B480>|</font> {time} <font size=18 color=#B4B4B480>|</font> {phase}</font></b>",
+                ClockTextFormatter.DefaultTemplate,
                 "Whole clock template. Use {time}, {day}, and {phase}. Style with <b> and <font name=\"Norse\" size=24 color=#FFFFFF>.");
             _timeFormat = Config.Bind(
                 "Display",
@@ -274,7 +274,7 @@ namespace WorldClock
             _clockStyle = new GUIStyle(GUI.skin.label)
             {
                 alignment = TextAnchor.MiddleLeft,
-                fontSize = 22,
+                fontSize = FontCatalog.DefaultSize,
                 richText = true,
                 wordWrap = false,
                 fixedWidth = 0.0f,
@@ -334,7 +334,7 @@ namespace WorldClock
                 };
                 // Font names are listed in one fixed font so the names stay readable whatever font
                 // they describe; if it is absent the default label font is used.
-                if (_fonts.TryGetValue("AveriaSansLibre-Bold", out var labelFont) && labelFont != null)
+                if (_fonts.TryGetValue(FontCatalog.DemoLabelName, out var labelFont) && labelFont != null)
                 {
                     nameStyle.font = labelFont;
                     _demoFontWarningLogged = false;
