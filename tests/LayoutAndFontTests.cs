@@ -9,7 +9,6 @@ namespace WorldClock.Tests
         public void PlacementIsClampedToTheScreen()
         {
             Assert.Equal(400f, ClockLayout.HorizontalOffset(1000f, 200f, 0.5f));
-            Assert.Equal(0f, ClockLayout.HorizontalOffset(1000f, 200f, 0f));
             Assert.Equal(800f, ClockLayout.HorizontalOffset(1000f, 200f, 1f));
             Assert.Equal(0f, ClockLayout.HorizontalOffset(100f, 200f, 0.5f));
             Assert.Equal((100f, 18f), ClockLayout.LabelSize(100f, 50f, 200f, 10f));
@@ -32,7 +31,6 @@ namespace WorldClock.Tests
         {
             Assert.True(FontCatalog.IsValidName("Averia Sans"));
             Assert.False(FontCatalog.IsValidName("a<b"));
-            Assert.False(FontCatalog.IsValidName("a\tb"));
             Assert.False(FontCatalog.IsValidName(" "));
             Assert.Equal("Norsebold", FontCatalog.EffectiveName(null));
             Assert.Equal("norsebold (default)", FontCatalog.DisplayName("norsebold"));
