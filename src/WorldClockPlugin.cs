@@ -21,8 +21,8 @@ namespace WorldClock
         private ConfigEntry<string> _displayFormat;
         private ConfigEntry<string> _timeFormat;
         private readonly ClockDisplayCache _displayCache = new ClockDisplayCache();
-        private IReadOnlyList<(string Font, string Text, bool AlignTime, string Prefix, string Suffix)> _runs;
-        private IReadOnlyList<(string Font, string Text, bool AlignTime, string Prefix, string Suffix)> _measuredRuns;
+        private IReadOnlyList<(string FontName, string Text, bool TimeField, string Prefix, string Suffix)> _runs;
+        private IReadOnlyList<(string FontName, string Text, bool TimeField, string Prefix, string Suffix)> _measuredRuns;
         private List<(GUIStyle Style, GUIStyle Shadow, string Text, string ShadowText, Vector2 Size, float Width)> _measured;
         private string _widthTimeFormat;
         private TimeWidthCandidates _timeCandidates;
@@ -167,7 +167,7 @@ namespace WorldClock
                 {
                     var run = _runs[i];
                     var style = new GUIStyle(_clockStyle);
-                    var effectiveFont = FontCatalog.EffectiveName(run.Font);
+                    var effectiveFont = FontCatalog.EffectiveName(run.FontName);
                     if (!_fonts.TryGetValue(effectiveFont, out var font) || font == null)
                     {
                         if (_missingFont != effectiveFont)
@@ -188,13 +188,13 @@ namespace WorldClock
                     shadowStyle.normal.textColor = _shadowStyle.normal.textColor;
                     // Time runs are sized to the widest value the format can produce, so the clock
                     // does not jitter as digits change width from minute to minute.
-                    var actualWidth = run.AlignTime
+                    var actualWidth = run.TimeField
                         ? TimeWidth(style, font, run.Prefix, run.Suffix, size.x)
                         : size.x;
                     // Consecutive runs in the same font are drawn flush; a 4-pixel gap separates
                     // runs in different fonts. The last run never gets a gap.
                     var sameRun = i != _runs.Count - 1
-                        && string.Equals(run.Font, _runs[i + 1].Font, StringComparison.OrdinalIgnoreCase);
+                        && string.Equals(run.FontName, _runs[i + 1].FontName, StringComparison.OrdinalIgnoreCase);
                     var advance = actualWidth + (sameRun ? 0.0f : 4.0f);
                     measured.Add((style, shadowStyle, run.Text, ClockTextFormatter.Shadow(run.Text), size, advance));
                     totalWidth += advance;
