@@ -33,17 +33,17 @@ namespace WorldClock
         }
 
         // The narrower column follows its actual contents instead of reserving equal halves.
-        internal static (float FirstWidth, float SplitterPosition, float LineWidth)
+        internal static (float NameWidth, float SampleX, float SampleWidth)
             FontDemoColumns(float availableWidth, float maximumNameWidth)
         {
             float width = Math.Max(1f, availableWidth);
             // Example: an available width of 100 gives a splitter of 10, and a first column of at
             // most 45.
             float splitterWidth = Math.Min(16f, width / 10f);
-            float firstWidth = Math.Min(Math.Max(0f, maximumNameWidth),
+            float nameWidth = Math.Min(Math.Max(0f, maximumNameWidth),
                 (width - splitterWidth) / 2f);
-            float splitterPosition = firstWidth + splitterWidth;
-            return (firstWidth, splitterPosition, width - splitterPosition);
+            float sampleX = nameWidth + splitterWidth;
+            return (nameWidth, sampleX, width - sampleX);
         }
 
         // Give every sample one shared, centered text band and an independent vertical track.
