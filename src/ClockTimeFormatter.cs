@@ -47,6 +47,6 @@ namespace WorldClock
             return (time, phase);
         }
 
-        private const int SecondsPerDay = 86_400;
+        internal const int SecondsPerDay = 86_400;
     }
 }

@@ -13,7 +13,7 @@ namespace WorldClock
         {
             // Formats every second of one day, so any format yields at most 86400 distinct strings
             // to measure.
-            for (int second = 0; second < 86_400; second++)
+            for (int second = 0; second < ClockTimeFormatter.SecondsPerDay; second++)
             {
                 _values.Add(DateTime.MinValue.AddSeconds(second)
                     .ToString(format, CultureInfo.InvariantCulture));
