@@ -9,7 +9,7 @@ namespace WorldClock
     // Placeholders are substituted in a single pass, so substituted values are never re-read as placeholders.
     // Every format change is a balanced span. Non-enclosing markers identify the font
     // and the time value, allowing the display text to be split into five-tuple runs.
-    // <worldclockfont=Name> applies an asset-server font; <worldclockfont> restores the HUD font.
+    // <worldclockfont=Name> applies a loaded font; <worldclockfont> restores the HUD font.
     internal static class ClockTextFormatter
     {
         internal const string DefaultTemplate =

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace WorldClock
 {
-    // Centralizes the safe subset of asset-server font names accepted by format strings.
+    // Centralizes the safe subset of loaded font names accepted by format strings.
     internal static class FontCatalog
     {
         internal const string DefaultName = "Norsebold";
@@ -31,7 +31,7 @@ namespace WorldClock
             return name + " (default)";
         }
 
-        // Returns the stable list for the inspector's font selector. Availability remains a
+        // Returns the stable list for the font demo. Availability remains a
         // caller-supplied predicate so this run-time-free code is testable outside Unity.
         internal static IReadOnlyList<string> AvailableNames(IEnumerable<string> names,
             Predicate<string> isAvailable)
@@ -40,7 +40,7 @@ namespace WorldClock
             foreach (string name in names)
                 if (IsValidName(name) && isAvailable(name))
                     output.Add(name);
-            // Sorting with a case-insensitive comparer gives the selector a fixed order whatever
+            // Sorting with a case-insensitive comparer gives the demo a fixed order whatever
             // the input order.
             output.Sort(StringComparer.OrdinalIgnoreCase);
             return output;
