@@ -37,7 +37,7 @@ namespace WorldClock
             FontDemoColumns(float availableWidth, float maximumNameWidth)
         {
             float width = Math.Max(1f, availableWidth);
-            // Example: an available width of 100 gives a splitter of 10, and a first column of at
+            // Example: an available width of 100 gives a splitter of 10, and a name column of at
             // most 45.
             float splitterWidth = Math.Min(16f, width / 10f);
             float nameWidth = Math.Min(Math.Max(0f, maximumNameWidth),

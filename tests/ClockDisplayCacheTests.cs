@@ -4,7 +4,7 @@ namespace WorldClock.Tests
 {
     public sealed class ClockDisplayCacheTests
     {
-        private const float Second = 1f / 86_400f;
+        private const float Second = 1f / ClockTimeFormatter.SecondsPerDay;
 
         [Fact]
         public void RunsStayTheSameWhileNothingVisibleChanges()
